@@ -1,0 +1,47 @@
+using MailMigrator.Core.Logging;
+using MailMigrator.Core.Provider;
+using MailMigrator.Providers;
+using MailMigrator.Utils;
+namespace MailMigrator.Detectors
+{
+    internal class ProbingRestoreProviderDetector : BaseProviderDetector, IRestoreProviderDetector
+    {
+        public ProbingRestoreProviderDetector(CmdArgsParser argparser):base(argparser)
+        {
+
+        }
+
+        /// <summary>
+        /// Same probing order and shutdown rule as backup detection.
+        /// </summary>
+        public IRestoreProvider Detect()
+        {
+            IRestoreProvider[] providers = ProviderFactory.GetAllRestoreProviders();
+            foreach (IRestoreProvider provider in providers)
+            {
+                SetProviderParameters(provider);
+                provider.Start();
+                if (provider.IsInstalled())
+                {
+                    Logger.Debug("Detected restore provider by probing: {0}", provider.GetFullTitle());
+                    return provider;
+                }
+                else
+                {
+                    provider.Shutdown();
+                }
+            }
+
+            // Falls back to IMAP, started without the command-line parameters being applied.
+            IRestoreProvider fallback = ProviderFactory.Provider_IMAP;
+            fallback.Start();
+            Logger.Debug("Use fallback restore provider: {0}", fallback.GetFullTitle());
+            return fallback;
+        }
+
+        public bool IsApplicable()
+        {
+            return true;
+        }
+    }
+}
