@@ -14,7 +14,7 @@ using MailMigrator.Detectors;
 
 namespace MailMigrator
 {
-    class MailMigrator
+    class Program
     {
         /// <summary>
         /// Exit codes: 0 means success, 1 means bad command-line usage, 2 means any other failure.

@@ -21,7 +21,7 @@ using MailMigrator.Utils;
 namespace MailMigrator.Providers.TCP {
     public sealed class IMAPProvider : TCPBackupProvider, IBackupProvider, IRestoreProvider {
         #region Constructors
-        public IMAPProvider() : base(LOCAL_HOST, STDPORT_IMAP4) {
+        public IMAPProvider() : base(TCPClient.LOCAL_HOST, TCPClient.STDPORT_IMAP4) {
         }
         #endregion
 

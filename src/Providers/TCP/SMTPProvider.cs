@@ -116,7 +116,7 @@ namespace MailMigrator.Providers.TCP
 			Logger.Debug("Data Ok");
 			
 			Logger.Debug("Send body");
-			string txt_position = msg.BeginRead();
+			int txt_position = msg.BeginRead();
 
 			try
 			{
