@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MailMigrator.Tests
+{
+    /// <summary>
+    /// Runs the built MailMigrator.exe under mono, as a user runs it.
+    /// </summary>
+    public static class Tool
+    {
+        public class Result
+        {
+            public int ExitCode;
+            public byte[] Output;
+            public string Error;
+            public string Text { get { return Encoding.UTF8.GetString(Output); } }
+        }
+
+        public static Result Run(string arguments, byte[] input = null, IDictionary<string, string> environment = null)
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MailMigrator.exe");
+            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments);
+            info.UseShellExecute = false;
+            info.RedirectStandardInput = true;
+            info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (environment != null)
+            {
+                foreach (var pair in environment) info.EnvironmentVariables[pair.Key] = pair.Value;
+            }
+            using (Process process = Process.Start(info))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                var output = new MemoryStream();
+                var copy = process.StandardOutput.BaseStream.CopyToAsync(output);
+                if (input != null) process.StandardInput.BaseStream.Write(input, 0, input.Length);
+                process.StandardInput.Close();
+                Assert.True(process.WaitForExit(120000), "MailMigrator.exe did not end: " + arguments);
+                copy.Wait();
+                return new Result { ExitCode = process.ExitCode, Output = output.ToArray(), Error = error.Result };
+            }
+        }
+
+        /// <summary>
+        /// A dump as DumpWriter writes it: ID, packed folder, flags and body of each message.
+        /// </summary>
+        public static byte[] Dump(params object[] idFolderFlagsBody)
+        {
+            var stream = new MemoryStream();
+            var writer = new BinaryWriter(stream);
+            for (int i = 0; i < idFolderFlagsBody.Length; i += 4)
+            {
+                foreach (object field in new[] { idFolderFlagsBody[i], idFolderFlagsBody[i + 1] })
+                {
+                    byte[] text = Encoding.UTF8.GetBytes((string)field);
+                    writer.Write(text.Length);
+                    writer.Write(text);
+                }
+                writer.Write((int)idFolderFlagsBody[i + 2]);
+                byte[] body = Encoding.ASCII.GetBytes((string)idFolderFlagsBody[i + 3]);
+                writer.Write(body.Length);
+                writer.Write(body);
+            }
+            return stream.ToArray();
+        }
+
+        public static string TempDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "mm-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+    }
+}
