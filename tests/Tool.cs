@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -69,6 +71,35 @@ namespace MailMigrator.Tests
                 writer.Write(body);
             }
             return stream.ToArray();
+        }
+
+        /// <summary>
+        /// The checkout's root folder, the one that holds MailMigrator.sln.
+        /// </summary>
+        public static string Root()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "MailMigrator.sln"))) dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+
+        /// <summary>
+        /// Subject, then folder and flags, of each message in the dump, as print-dump-contents
+        /// shows them.
+        /// </summary>
+        public static SortedDictionary<string, string> Messages(byte[] dump)
+        {
+            string file = Path.Combine(TempDir(), "messages.dump");
+            File.WriteAllBytes(file, dump);
+            var result = Run("print-dump-contents --dump-file=" + file);
+            Assert.Equal(0, result.ExitCode);
+            var messages = new SortedDictionary<string, string>();
+            foreach (string block in result.Text.Split(new[] { "MESSAGE BEGIN" }, StringSplitOptions.None).Skip(1))
+            {
+                Func<string, string> field = name => Regex.Match(block, "\n" + Regex.Escape(name) + ": ?(.*?)\r?\n").Groups[1].Value;
+                messages.Add(field("Subject"), field("IMAP Folder") + "|" + field("IMAP Flags"));
+            }
+            return messages;
         }
 
         public static string TempDir()

@@ -52,7 +52,7 @@ namespace MailMigrator.Providers.TCP {
                 }
                 string mapFolder = "INBOX";
                 string flags = string.Empty;
-                string ImapFolder = mailMessage.GetFolderName();
+                string ImapFolder = mailMessage.GetFolderName(MailMessageFolderUtils.DumpFolderDelimiter);
                 if (!string.IsNullOrEmpty(ImapFolder)) {
                     mapFolder = ImapFolder;
                 }
@@ -72,7 +72,7 @@ namespace MailMigrator.Providers.TCP {
                 RFC822Reader reader = new RFC822Reader(mailMessage.BodyContent);
                 reader.BeginRead();
                 byte[] messageLine;
-                while ((messageLine = reader.ReadByteLine(true, false, false)) != null) {
+                while ((messageLine = reader.ReadByteLine(false, false, false)) != null) {
                     SendBytes(messageLine);
                 }
                 SendLine(string.Empty);
@@ -207,7 +207,7 @@ namespace MailMigrator.Providers.TCP {
             }
         }
         protected override string RetrieveMessageId(int MessageNumber, MailAccount MailAccount) {
-            SendCommand(string.Format("FETCH {0} (RFC822)", MessageNumber + 1));
+            SendCommand(string.Format("FETCH {0} (BODY.PEEK[])", MessageNumber + 1));
             //read body
             string m_prefix = "message-id:";
             string s = null;
@@ -226,7 +226,7 @@ namespace MailMigrator.Providers.TCP {
         }
 
         protected override void DoReadMessage(int MessageNumber, MailAccount MailAccount, DumpWriter dumpWriter, MessageIDList excludeMessageIds) {
-            SendCommand(string.Format("FETCH {0} (UID FLAGS RFC822)", MessageNumber + 1));
+            SendCommand(string.Format("FETCH {0} (UID FLAGS BODY.PEEK[])", MessageNumber + 1));
             string currentCommand = CurrentCommand();
             string aOk = currentCommand + ' ' + A_OK1;
             int row = 0;

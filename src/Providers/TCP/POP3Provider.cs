@@ -117,7 +117,9 @@ namespace MailMigrator.Providers.TCP
 					}
 				}			
 
-				ms.Write(bb, 0, bb.Length);
+				// A line that starts with '.' comes dot-stuffed: its first dot is dropped.
+				int skip = (bb.Length > 0 && bb[0] == '.') ? 1 : 0;
+				ms.Write(bb, skip, bb.Length - skip);
 				readMessageLen += bb.Length;
 			}//while
 

@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using MailMigrator.Core.Entities;
+using Xunit;
+
+namespace MailMigrator.Tests
+{
+    /// <summary>
+    /// Dovecot and the SMTP stand-in, started by stubs/mailserver/mailserver on a folder of accounts.
+    /// </summary>
+    public class MailServer : IDisposable
+    {
+        public readonly string Dir = Tool.TempDir();
+
+        public MailServer()
+        {
+            File.WriteAllText(Path.Combine(Dir, "passwd"), string.Join("\n",
+                new[] { "alice", "bob", "carol", "dave" }.Select(name => name + "@example.com:{PLAIN}" + name + "-secret")) + "\n");
+            Seed("alice", "", "S", "Hello", "m1");
+            Seed("alice", "", "", "Second", "m2");
+            Seed("alice", ".Work", "FS", "Work item", "m3");
+            Seed("alice", ".Work.Projects", "R", "Project", "m4");
+            Seed("carol", "", "", "Hello", "m1");
+            Assert.Equal(0, Script("start"));
+        }
+
+        void Seed(string account, string folder, string flags, string subject, string id)
+        {
+            string maildir = Path.Combine(Dir, "mail", account + "@example.com", folder);
+            foreach (string sub in new[] { "cur", "new", "tmp" }) Directory.CreateDirectory(Path.Combine(maildir, sub));
+            File.WriteAllText(Path.Combine(maildir, "cur", id + ".M1.test:2," + flags),
+                "From: Ann <ann@example.org>\nSubject: " + subject + "\nMessage-ID: <" + id + "@example.org>\n\nbody of " + id + "\n.leading dot line\n");
+        }
+
+        int Script(string command)
+        {
+            using (Process process = Process.Start(Path.Combine(Tool.Root(), "stubs", "mailserver", "mailserver"), command + " " + Dir))
+            {
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+
+        public void Dispose()
+        {
+            Script("stop");
+        }
+    }
+
+    public class MailServerTests : IClassFixture<MailServer>
+    {
+        const string Alice = "--domain=example.com --mailname=alice --password=alice-secret";
+        readonly MailServer m_server;
+
+        public MailServerTests(MailServer server)
+        {
+            m_server = server;
+        }
+
+        static Tool.Result Ok(Tool.Result result)
+        {
+            Assert.True(0 == result.ExitCode, result.Error);
+            return result;
+        }
+
+        [Fact]
+        public void ImapBackupKeepsFoldersAndFlags()
+        {
+            string account = Path.Combine(Tool.TempDir(), "account");
+            File.WriteAllText(account, "example.com\r\nalice\r\nalice-secret\r\n");
+            var result = Ok(Tool.Run("backup --provider=imap --host=localhost --port=10143 --timeout=30 --account-description-file=" + account));
+            Assert.Equal(new SortedDictionary<string, string> {
+                { "Hello", "INBOX|\\Seen" }, { "Second", "INBOX|" },
+                { "Work item", "Work|\\Seen \\Flagged" }, { "Project", "Work\\Projects|\\Answered" } }, Tool.Messages(result.Output));
+            Assert.Contains("\r\nbody of m2\r\n.leading dot line\r\n", result.Text);
+        }
+
+        [Fact]
+        public void ImapRestoreRecreatesFoldersAndFlags()
+        {
+            byte[] dump = Tool.Dump(
+                "", "INBOX", (int)IMAPFlags.Seen, "Subject: Kept\r\n\r\n.leading dot line\r\n",
+                "", "Work<?FolderDelimiter?>Projects", (int)(IMAPFlags.Answered | IMAPFlags.Flagged), "Subject: Nested\r\n\r\nbody\r\n");
+            Ok(Tool.Run("restore --provider=imap --port=10143 --domain=example.com --mailname=bob --password=bob-secret", dump));
+            Assert.True(Directory.Exists(Path.Combine(m_server.Dir, "mail", "bob@example.com", ".Work.Projects")));
+            var backup = Ok(Tool.Run("backup --provider=imap --port=10143 --domain=example.com --mailname=bob --password=bob-secret"));
+            Assert.Equal(new SortedDictionary<string, string> {
+                { "Kept", "INBOX|\\Seen" }, { "Nested", "Work\\Projects|\\Answered \\Flagged" } }, Tool.Messages(backup.Output));
+            Assert.Contains("\r\n\r\n.leading dot line\r\n", backup.Text);
+        }
+
+        [Fact]
+        public void ListedMessagesAreLeftOutOfTheBackup()
+        {
+            string ids = Path.Combine(Tool.TempDir(), "carol.ids");
+            Ok(Tool.Run("list-message-ids --provider=imap --port=10143 --domain=example.com --mailname=carol --password=carol-secret --output-file=" + ids));
+            Assert.Single(File.ReadAllLines(ids));
+            var result = Ok(Tool.Run("backup --provider=imap --port=10143 --exclude-message-ids-file=" + ids + " " + Alice));
+            Assert.Equal(new[] { "Project", "Second", "Work item" }, Tool.Messages(result.Output).Keys);
+        }
+
+        [Fact]
+        public void Pop3BackupTakesTheInboxMessages()
+        {
+            var result = Ok(Tool.Run("backup --provider=pop3 --port=10110 " + Alice));
+            Assert.Equal(new SortedDictionary<string, string> { { "Hello", "|" }, { "Second", "|" } }, Tool.Messages(result.Output));
+            Assert.Contains("\r\nbody of m2\r\n.leading dot line\r\n", result.Text);
+        }
+
+        [Fact]
+        public void SmtpRestoreDeliversEachMessage()
+        {
+            string dave = "--domain=example.com --mailname=dave --password=dave-secret";
+            byte[] dump = Tool.Dump(
+                "a", "", 0, "From: Ann <ann@example.org>\r\nSubject: One\r\n\r\n.dot\r\n",
+                "b", "Work", 0, "Subject: Two\r\n\r\nbody\r\n");
+            Ok(Tool.Run("restore --provider=smtp --port=10025 " + dave, dump));
+            var backup = Ok(Tool.Run("backup --provider=imap --port=10143 " + dave));
+            Assert.Equal(new SortedDictionary<string, string> { { "One", "INBOX|" }, { "Two", "INBOX|" } }, Tool.Messages(backup.Output));
+            Assert.Contains("\r\n\r\n.dot\r\n", backup.Text);
+
+            string ids = Path.Combine(Tool.TempDir(), "dave.ids");
+            Ok(Tool.Run("list-message-ids --provider=smtp --port=10025 " + dave + " --output-file=" + ids));
+            Assert.Equal("", File.ReadAllText(ids));
+        }
+
+        [Fact]
+        public void WrongPasswordExitsWithTwoAndTheServerAnswer()
+        {
+            var result = Tool.Run("backup --provider=imap --port=10143 --domain=example.com --mailname=alice --password=wrong");
+            Assert.Equal(2, result.ExitCode);
+            Assert.Contains("Login failed. Server answer ABCD_2 NO [AUTHENTICATIONFAILED]", result.Error);
+        }
+    }
+}
