@@ -18,7 +18,7 @@ namespace MailMigrator.Tests
         public MailServer()
         {
             File.WriteAllText(Path.Combine(Dir, "passwd"), string.Join("\n",
-                new[] { "alice", "bob", "carol", "dave" }.Select(name => name + "@example.com:{PLAIN}" + name + "-secret")) + "\n");
+                new[] { "alice", "bob", "carol", "dave", "erin" }.Select(name => name + "@example.com:{PLAIN}" + name + "-secret")) + "\n");
             Seed("alice", "", "S", "Hello", "m1");
             Seed("alice", "", "", "Second", "m2");
             Seed("alice", ".Work", "FS", "Work item", "m3");
@@ -125,6 +125,25 @@ namespace MailMigrator.Tests
             string ids = Path.Combine(Tool.TempDir(), "dave.ids");
             Ok(Tool.Run("list-message-ids --provider=smtp --port=10025 " + dave + " --output-file=" + ids));
             Assert.Equal("", File.ReadAllText(ids));
+        }
+
+        [Fact]
+        public void PanelRegistryValuePicksTheProvider()
+        {
+            string registry = Tool.TempDir();
+            var environment = new Dictionary<string, string> { { "MONO_REGISTRY_PATH", registry } };
+            string key = @"SOFTWARE\PLESK\PSA Config\Config";
+            Tool.Registry(registry, key, "MAIL_PROVIDERW_DLL", @"C:\Program Files\Mail\SmarterMailProvider.dll");
+            var backup = Ok(Tool.Run("backup --port=10143 " + Alice, null, environment));
+            Assert.Equal(4, Tool.Messages(backup.Output).Count);
+            string erin = "--port=10143 --domain=example.com --mailname=erin --password=erin-secret";
+            Ok(Tool.Run("restore " + erin, backup.Output, environment));
+            Assert.Equal(Tool.Messages(backup.Output), Tool.Messages(Ok(Tool.Run("backup --provider=imap " + erin)).Output));
+
+            Tool.Registry(registry, key, "MAIL_PROVIDERW_DLL", @"C:\Program Files\Mail\ExchangeProvider.dll");
+            var unknown = Tool.Run("backup --port=10143 " + Alice, null, environment);
+            Assert.Equal(2, unknown.ExitCode);
+            Assert.Contains("Mail backup is not implemented for Plesk mail provider exchangeprovider.dll", unknown.Error);
         }
 
         [Fact]

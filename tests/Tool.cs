@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security;
 using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -100,6 +101,22 @@ namespace MailMigrator.Tests
                 messages.Add(field("Subject"), field("IMAP Folder") + "|" + field("IMAP Flags"));
             }
             return messages;
+        }
+
+        /// <summary>
+        /// Writes string values of an HKLM key as Mono's file-backed registry keeps them under the
+        /// folder that MONO_REGISTRY_PATH names.
+        /// </summary>
+        public static void Registry(string root, string key, params string[] nameValue)
+        {
+            string dir = Path.Combine(new[] { root, "LocalMachine" }.Concat(key.ToLowerInvariant().Split('\\')).ToArray());
+            Directory.CreateDirectory(dir);
+            var xml = new StringBuilder("<values>\n");
+            for (int i = 0; i < nameValue.Length; i += 2)
+            {
+                xml.AppendFormat("<value name=\"{0}\" type=\"string\">{1}</value>\n", nameValue[i], SecurityElement.Escape(nameValue[i + 1]));
+            }
+            File.WriteAllText(Path.Combine(dir, "values.xml"), xml + "</values>\n");
         }
 
         public static string TempDir()
