@@ -11,8 +11,8 @@ namespace MailMigrator.Tests
         {
             var result = Tool.Run("/?");
             Assert.Equal(0, result.ExitCode);
-            Assert.Contains("Available providers for backup:\n- mailenable (MailEnable)", result.Text);
-            Assert.Contains("- imail (IMail)\n- imap (IMAP)\n- pop3 (POP3)\nAvailable providers for restore:", result.Text);
+            Assert.Contains("Available providers for backup:\n- imail (IMail)\n- mailenable (MailEnable)", result.Text);
+            Assert.Contains("- hmail4 (hMail 4 and later)\n- imap (IMAP)\n- pop3 (POP3)\nAvailable providers for restore:", result.Text);
             Assert.Contains("- imap (IMAP)\n- smtp (SMTP)", result.Text);
             Assert.Contains("Provider 'hmail4'\n--hmail-login: Administrator login of hMail server", result.Text);
             Assert.Contains("Provider 'pop3'\n--host: Host to connect to\n--port: TCP port to connect to", result.Text);

@@ -44,11 +44,13 @@ namespace MailMigrator.Tests
             Tool.Registry(dir, @"SOFTWARE\Ipswitch\IMail\Global", "Version", "11.5.2");
             Mailbox(Path.Combine(dir, "users", "alice"), 0x40, 1, "Hello", 3, "Replied");
             Mailbox(Path.Combine(dir, "users", "alice", "Work"), 0x40, 0, "Work item");
-            var result = Tool.Run("backup --provider=imail --domain=example.com --mailname=alice --password=x", null,
-                new Dictionary<string, string> { { "MONO_REGISTRY_PATH", dir } });
+            var environment = new Dictionary<string, string> { { "MONO_REGISTRY_PATH", dir } };
+            var result = Tool.Run("backup --provider=imail --domain=example.com --mailname=alice --password=x", null, environment);
             Assert.True(0 == result.ExitCode, result.Error);
             Assert.Equal(new SortedDictionary<string, string> {
                 { "Hello", "|\\Seen" }, { "Replied", "|\\Seen \\Answered" }, { "Work item", "Work|" } }, Tool.Messages(result.Output));
+            // Without --provider and panel value, probing takes IMail, the first installed provider.
+            Assert.Equal(result.Output, Tool.Run("backup --domain=example.com --mailname=alice --password=x", null, environment).Output);
         }
     }
 

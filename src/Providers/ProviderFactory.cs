@@ -33,8 +33,8 @@ namespace MailMigrator.Providers
         public static IBackupProvider[] GetAllBackupProviders()
         {
             return new IBackupProvider[] {
-                Provider_MailEnable, Provider_Merak, Provider_MDaemon, Provider_hMail3, Provider_hMail4,
-                Provider_IMail, Provider_IMAP, Provider_POP3
+                Provider_IMail, Provider_MailEnable, Provider_Merak, Provider_MDaemon, Provider_hMail3,
+                Provider_hMail4, Provider_IMAP, Provider_POP3
             };
         }
 
