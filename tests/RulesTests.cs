@@ -1,5 +1,9 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Threading;
 using MailMigrator.Core.Dumps;
 using MailMigrator.Core.Entities;
 using MailMigrator.Core.Entities.Utils;
@@ -17,6 +21,12 @@ namespace MailMigrator.Tests
             Assert.Equal("a=b", parser["--password"]);
             Assert.Null(parser["--flag"]);
             Assert.Throws<CommandLineArgumentException>(() => parser["--domain"]);
+
+            var named = new CmdArgsParser(new[] { "--log-file=x", "account.dump" });
+            named.SetNames(new[] { "--dump-file" });
+            Assert.Equal("x", named["--log-file"]);
+            Assert.Equal("account.dump", named["--dump-file"]);
+            named.CheckUnusedArguments();
         }
 
         [Fact]
@@ -34,6 +44,15 @@ namespace MailMigrator.Tests
 
             File.WriteAllBytes(Path.Combine(dir, "cut"), new MemoryStream(dump, 0, dump.Length - 2).ToArray());
             Assert.Throws<EndOfStreamException>(() => new DumpReader(Path.Combine(dir, "cut")).ReadMessage());
+            File.WriteAllBytes(Path.Combine(dir, "uid only"), new MemoryStream(dump, 0, 4 + 2).ToArray());
+            Assert.Throws<EndOfStreamException>(() => new DumpReader(Path.Combine(dir, "uid only")).ReadMessage());
+        }
+
+        [Fact]
+        public void AccountsDifferingInCaseAreOneKey()
+        {
+            var accounts = new HashSet<MailAccount> { new MailAccount("Alice", "x", "example.com") };
+            Assert.Contains(new MailAccount("alice", "y", "example.com"), accounts);
         }
 
         [Fact]
@@ -66,6 +85,19 @@ namespace MailMigrator.Tests
             Assert.EndsWith("\tsubject", reader.Subject);
             Assert.Equal("Ann <ann@example.com>", reader.From);
             Assert.Equal("", reader.Date);
+
+            // English names and the Gregorian year, whatever the culture of the machine.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                DateTime? date = new RFC822Reader(Encoding.ASCII.GetBytes("Date: Thu, 11 Oct 2001 10:00:00 +0000\r\n\r\n")).DateAsDateTime;
+                Assert.Equal(new DateTime(2001, 10, 11, 10, 0, 0, DateTimeKind.Utc), date.Value.ToUniversalTime());
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }

@@ -61,6 +61,8 @@ namespace MailMigrator.Utils
 				if (i < this.m_args.Count)
 				{
 					m_values[name] = this.m_args[i];
+					// Named, the positional argument is no longer unknown.
+					m_usedArgs.Add(this.m_args[i]);
 				}
 				else
 				{

@@ -228,7 +228,7 @@ namespace MailMigrator.Utils
 				throw new ArgumentException("fileName");
 			}
 
-			fileName = NormalizeSeparator(fileName);
+			fileName = ConvertToUnlimitPath(NormalizeSeparator(fileName));
 
 			bool success = DeleteFileW(fileName);
 			if (!success)
@@ -517,7 +517,8 @@ namespace MailMigrator.Utils
 				throw new ArgumentException("path");
 			}
 
-			if (path.IndexOf(m_extendLimitPrefix) == 0 || path.IndexOf(m_extendUNCLimitPrefix) == 0)
+			// The prefix takes a full path only, so a relative path stays as it is.
+			if (path.IndexOf(m_extendLimitPrefix) == 0 || path.IndexOf(m_extendUNCLimitPrefix) == 0 || !System.IO.Path.IsPathRooted(path))
 			{
 				return path;
 			}

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
 
@@ -192,11 +193,13 @@ namespace MailMigrator.Utils
             if (!Eof()) {
                 int Pos = m_bodyPosition;
                 int ClrfPos = Pos;
-                // Stops at the first CR LF. If there is none, ClrfPos ends at Length-1, so the
-                // last byte is left out of the line and the position moves 1 past the end.
+                // Stops at the first CR LF. If there is none, the line runs to the end of the body
+                // and the position moves 2 past the end.
                 for (; ClrfPos < m_body.Length - 1; ++ClrfPos)
                     if (m_body[ClrfPos] == clrf[0] && m_body[ClrfPos + 1] == clrf[1])
                         break;
+                if (ClrfPos == m_body.Length - 1)
+                    ClrfPos = m_body.Length;
                 // Moves past the CR LF. Eof then checks with >= because the position may go past
                 // Length.
                 if (!Peek)
@@ -233,7 +236,7 @@ namespace MailMigrator.Utils
             int Save = m_bodyPosition;
 
             try {
-                byte[] LineData = ReadByteLine(false, false, false);
+                byte[] LineData = ReadByteLine(false, true, false);
                 if (null == LineData) {
                     return string.Empty;
                 }
@@ -244,8 +247,9 @@ namespace MailMigrator.Utils
                     return string.Empty;
                 }
                 // Unfolding: each following line that starts with a space or tab and is not blank
-                // is appended, continuation whitespace included, then consumed.
-                while ((LineData = ReadByteLine(false, false, true)) != null) {
+                // is appended without the CR LF before it, continuation whitespace included, then
+                // consumed.
+                while ((LineData = ReadByteLine(false, true, true)) != null) {
                     //Check next symbol after CLRF, if it TAB or Space then concatenate with current line
                     string NewLine = System.Text.Encoding.ASCII.GetString(LineData);
                     if (0 == NewLine.IndexOfAny(new char[] {' ', '\t'}) && string.Empty != NewLine.Trim()) {
@@ -268,7 +272,7 @@ namespace MailMigrator.Utils
         public DateTime ParseDate(string dateString)
         {
             try {
-                return DateTime.Parse(dateString);
+                return DateTime.Parse(dateString, CultureInfo.InvariantCulture);
             } catch (System.FormatException) {
                 // Attempt removing cruft
                 var badSuffix = new Regex(@"\s+\(.+\)$");
@@ -276,7 +280,7 @@ namespace MailMigrator.Utils
                 DateTime Result;
                 // The length check makes sure a retry only happens when something was actually
                 // stripped. Otherwise the original FormatException is rethrown.
-                if (NewDate.Length != dateString.Length && DateTime.TryParse(NewDate, out Result)) {
+                if (NewDate.Length != dateString.Length && DateTime.TryParse(NewDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out Result)) {
                     return Result;
                 } else {
                     throw;

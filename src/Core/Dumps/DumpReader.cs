@@ -36,6 +36,7 @@ namespace MailMigrator.Core.Dumps
             string folder = ReadString();
             int flags = ReadInt();
             byte[] data = ReadBytes();
+            if (folder == null || data == null) throw new EndOfStreamException();
             MailMessage message = new MailMessage(uid, folder, (IMAPFlags)flags, data);
             return message;
         }

@@ -78,13 +78,12 @@ namespace MailMigrator.Core.Entities
         {
             MailAccount anotherAccount = obj as MailAccount;
             if (null != anotherAccount) {
-                // Domains are compared ignoring case. When they differ only by case this test
-                // passes, but the exact comparison below still returns false for them.
+                // Domains are compared ignoring case; a null domain equals only a null domain.
                 if (m_domain != null && anotherAccount.m_domain != null &&
                     m_domain.ToLower() != anotherAccount.m_domain.ToLower()) {
                     return false;
                 }
-                if (m_domain != anotherAccount.m_domain) {
+                if ((m_domain == null) != (anotherAccount.m_domain == null)) {
                     return false;
                 }
                 // User names are compared ignoring case with the current culture.
@@ -95,9 +94,8 @@ namespace MailMigrator.Core.Entities
 
         public override int GetHashCode()
         {
-            // The hash is case-sensitive, while Equals ignores the case of the user name. Two
-            // equal accounts may therefore hash differently.
-            return UserNameWithDomain.GetHashCode();
+            // Lower case, as Equals ignores the case of the user name and the domain.
+            return UserNameWithDomain.ToLower().GetHashCode();
         }
         
         private string m_userName;

@@ -5,8 +5,8 @@ namespace MailMigrator.Core.Entities.Utils
     public class MailMessageFileUtils
     {
         /// <summary>
-        /// Replaces invalid path characters in the UID with 'a'; a message without a UID gives an
-        /// empty string.
+        /// Replaces the characters that a file name may not hold in the UID with 'a'; a message
+        /// without a UID gives an empty string.
         /// </summary>
         public static string GetValidFileNameUID(MailMessage message)
         {
@@ -18,7 +18,8 @@ namespace MailMigrator.Core.Entities.Utils
             if (message.HasUID)
             {
                 string uid = message.UID;
-                foreach (char c in Path.GetInvalidPathChars())
+                // The backslash too, as MONO_IOMAP makes it a folder separator under Mono.
+                foreach (char c in new string(Path.GetInvalidFileNameChars()) + "\\")
                 {
                     if (uid.IndexOf(c) >= 0) uid = uid.Replace(c, defaultChar);
                 }

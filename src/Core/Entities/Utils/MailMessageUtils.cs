@@ -32,9 +32,7 @@ namespace MailMigrator.Core.Entities.Utils
                 {
                     if (line.ToLower().StartsWith("message-id: ") && line.Length > "message-id: ".Length)
                     {
-                        // The substring starts one character past the prefix, so the first
-                        // character after "message-id: " is dropped.
-                        return NormalizeMessageID(line.Substring("message-id: ".Length + 1));
+                        return NormalizeMessageID(line.Substring("message-id: ".Length));
                     }
                 }
             }
@@ -53,7 +51,7 @@ namespace MailMigrator.Core.Entities.Utils
                 {
                     if (line.ToLower().StartsWith("message-id: ") && line.Length > "message-id: ".Length)
                     {
-                        return NormalizeMessageID(line.Substring("message-id: ".Length + 1));
+                        return NormalizeMessageID(line.Substring("message-id: ".Length));
                     }
                 }
             }
