@@ -99,9 +99,11 @@ namespace MailMigrator
             // With no file name, the writer goes to standard output, as the help text describes
             // for backup.
             DumpWriter writer = new DumpWriter();
-            provider.DoBackupMessages(account, writer, excludeMessageIDs);
-            // Not reached when backup throws. The exception goes to Main without calling Shutdown.
-            provider.Shutdown();
+            try {
+                provider.DoBackupMessages(account, writer, excludeMessageIDs);
+            } finally {
+                provider.Shutdown();
+            }
         }
 
         static void CommandRestore(MailAccount account, IRestoreProvider provider)
@@ -156,6 +158,7 @@ namespace MailMigrator
             // The file holds one ID per line, the format that ReadFromFile reads back for
             // --exclude-message-ids-file.
             messageIDs.WriteToFile(filename);
+            provider.Shutdown();
         }
 
         static void CommandPrintDump(string filename)

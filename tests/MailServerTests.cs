@@ -3,7 +3,12 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using MailMigrator.Core.Entities;
+using MailMigrator.Providers.TCP;
 using Xunit;
 
 namespace MailMigrator.Tests
@@ -20,19 +25,20 @@ namespace MailMigrator.Tests
             File.WriteAllText(Path.Combine(Dir, "passwd"), string.Join("\n",
                 new[] { "alice", "bob", "carol", "dave", "erin" }.Select(name => name + "@example.com:{PLAIN}" + name + "-secret")) + "\n");
             Seed("alice", "", "S", "Hello", "m1");
-            Seed("alice", "", "", "Second", "m2");
+            Seed("alice", "", "", "Second", "m2", " m2@example.org");
             Seed("alice", ".Work", "FS", "Work item", "m3");
             Seed("alice", ".Work.Projects", "R", "Project", "m4");
             Seed("carol", "", "", "Hello", "m1");
+            Seed("carol", "", "", "Second", "m2", "\n m2@example.org");
             Assert.Equal(0, Script("start"));
         }
 
-        void Seed(string account, string folder, string flags, string subject, string id)
+        void Seed(string account, string folder, string flags, string subject, string id, string messageId = null)
         {
             string maildir = Path.Combine(Dir, "mail", account + "@example.com", folder);
             foreach (string sub in new[] { "cur", "new", "tmp" }) Directory.CreateDirectory(Path.Combine(maildir, sub));
             File.WriteAllText(Path.Combine(maildir, "cur", id + ".M1.test:2," + flags),
-                "From: Ann <ann@example.org>\nSubject: " + subject + "\nMessage-ID: <" + id + "@example.org>\n\nbody of " + id + "\n.leading dot line\n");
+                "From: Ann <ann@example.org>\nSubject: " + subject + "\nMessage-ID:" + (messageId ?? " <" + id + "@example.org>") + "\n\nbody of " + id + "\n.leading dot line\n");
         }
 
         int Script(string command)
@@ -83,12 +89,15 @@ namespace MailMigrator.Tests
         {
             byte[] dump = Tool.Dump(
                 "", "INBOX", (int)IMAPFlags.Seen, "Subject: Kept\r\n\r\n.leading dot line\r\n",
-                "", "Work<?FolderDelimiter?>Projects", (int)(IMAPFlags.Answered | IMAPFlags.Flagged), "Subject: Nested\r\n\r\nbody\r\n");
+                "", "Work<?FolderDelimiter?>Projects", (int)(IMAPFlags.Answered | IMAPFlags.Flagged), "Subject: Nested\r\n\r\nbody\r\n",
+                "", "Work", 0, "Subject: Sibling\r\n\r\nbody\r\n",
+                "", "Bad/Name", 0, "Subject: Refused\r\n\r\nbody\r\n");
             Ok(Tool.Run("restore --provider=imap --port=10143 --domain=example.com --mailname=bob --password=bob-secret", dump));
             Assert.True(Directory.Exists(Path.Combine(m_server.Dir, "mail", "bob@example.com", ".Work.Projects")));
             var backup = Ok(Tool.Run("backup --provider=imap --port=10143 --domain=example.com --mailname=bob --password=bob-secret"));
             Assert.Equal(new SortedDictionary<string, string> {
-                { "Kept", "INBOX|\\Seen" }, { "Nested", "Work\\Projects|\\Answered \\Flagged" } }, Tool.Messages(backup.Output));
+                { "Kept", "INBOX|\\Seen" }, { "Nested", "Work\\Projects|\\Answered \\Flagged" },
+                { "Sibling", "Work|" }, { "Refused", "INBOX|" } }, Tool.Messages(backup.Output));
             Assert.Contains("\r\n\r\n.leading dot line\r\n", backup.Text);
         }
 
@@ -97,9 +106,9 @@ namespace MailMigrator.Tests
         {
             string ids = Path.Combine(Tool.TempDir(), "carol.ids");
             Ok(Tool.Run("list-message-ids --provider=imap --port=10143 --domain=example.com --mailname=carol --password=carol-secret --output-file=" + ids));
-            Assert.Single(File.ReadAllLines(ids));
+            Assert.Equal(2, File.ReadAllLines(ids).Length);
             var result = Ok(Tool.Run("backup --provider=imap --port=10143 --exclude-message-ids-file=" + ids + " " + Alice));
-            Assert.Equal(new[] { "Project", "Second", "Work item" }, Tool.Messages(result.Output).Keys);
+            Assert.Equal(new[] { "Project", "Work item" }, Tool.Messages(result.Output).Keys);
         }
 
         [Fact]
@@ -125,6 +134,73 @@ namespace MailMigrator.Tests
             string ids = Path.Combine(Tool.TempDir(), "dave.ids");
             Ok(Tool.Run("list-message-ids --provider=smtp --port=10025 " + dave + " --output-file=" + ids));
             Assert.Equal("", File.ReadAllText(ids));
+        }
+
+        [Fact]
+        public async Task SmtpRestoreGoesOnWhereTheServerCannotVerify()
+        {
+            // A server that answers VRFY with 252, as many do; it keeps the lines of each message.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var received = new List<string>();
+            Task server = Task.Run(() => {
+                try
+                {
+                    while (true)
+                    {
+                        using (TcpClient client = listener.AcceptTcpClient())
+                        try
+                        {
+                            var reader = new StreamReader(client.GetStream());
+                            var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+                            writer.WriteLine("220 ready");
+                            bool data = false;
+                            for (string line; (line = reader.ReadLine()) != null && line != "QUIT";)
+                            {
+                                if (data && line != ".") received.Add(line);
+                                else writer.WriteLine(line.StartsWith("VRFY") ? "252 Cannot VRFY user" : line == "DATA" ? "354 Go on" : "250 OK");
+                                data = line == "DATA" || (data && line != ".");
+                            }
+                        }
+                        catch (IOException)
+                        {
+                        }
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            });
+            string port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
+            Ok(Tool.Run("restore --provider=smtp --port=" + port + " --domain=example.com --mailname=dave --password=x",
+                Tool.Dump("a", "", 0, "Subject: Kept\r\n\r\nbody\r\n")));
+            listener.Stop();
+            await server;
+            Assert.Equal(new[] { "Subject: Kept", "", "body" }, received);
+        }
+
+        [Fact]
+        public async Task TcpClientReadsAFixedCountAcrossItsBuffer()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            byte[] sent = Encoding.ASCII.GetBytes("* greeting\r\n" + new string('x', 3000));
+            Task server = Task.Run(() => {
+                using (TcpClient peer = listener.AcceptTcpClient())
+                {
+                    peer.GetStream().Write(sent, 0, sent.Length);
+                    peer.GetStream().ReadByte();
+                }
+            });
+            var client = new TCPClient();
+            client.Connect("127.0.0.1", (ushort)((IPEndPoint)listener.LocalEndpoint).Port);
+            Assert.Equal("* greeting", client.ReadLine());
+            byte[] rest = new byte[3000];
+            client.ReadBytes(rest);
+            Assert.Equal(new string('x', 3000), Encoding.ASCII.GetString(rest));
+            client.Close();
+            await server;
+            listener.Stop();
         }
 
         [Fact]

@@ -33,9 +33,9 @@ namespace MailMigrator.Detectors
                 }
             }
 
-            // If nothing is found, IMAP is used, started without the command-line parameters being
-            // applied.
+            // If nothing is found, IMAP is used, with the command-line parameters.
             IBackupProvider fallback = ProviderFactory.Provider_IMAP;
+            SetProviderParameters(fallback);
             fallback.Start();
             Logger.Debug("Use fallback backup provider: {0}", fallback.GetFullTitle());
             return fallback;

@@ -32,8 +32,9 @@ namespace MailMigrator.Detectors
                 }
             }
 
-            // Falls back to IMAP, started without the command-line parameters being applied.
+            // Falls back to IMAP, with the command-line parameters.
             IRestoreProvider fallback = ProviderFactory.Provider_IMAP;
+            SetProviderParameters(fallback);
             fallback.Start();
             Logger.Debug("Use fallback restore provider: {0}", fallback.GetFullTitle());
             return fallback;

@@ -1,6 +1,6 @@
-// Stand-in SMTP server for MailMigrator's tests and tries (the served SMTP servers answer VRFY with
-// 252, and SMTPProvider accepts only 250 or 551). It listens on 127.0.0.1 and delivers each message
-// into new/ of the account's maildir, where dovecot then serves it.
+// Stand-in SMTP server for MailMigrator's tests and tries, so that no mail transfer agent has to be
+// set up for their accounts. It listens on 127.0.0.1 and delivers each message into new/ of the
+// account's maildir, where dovecot then serves it.
 //   mono SmtpServer.exe DIR [PORT]    DIR: passwd (user@domain:{PLAIN}password) and mail/<account>/
 using System;
 using System.Collections.Generic;

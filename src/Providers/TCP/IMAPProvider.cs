@@ -63,6 +63,7 @@ namespace MailMigrator.Providers.TCP {
                 catch (Exception e) {
                     Logger.Warning("Cannot create IMAP folder '{0}' [{1}].", mapFolder, e.Message);
                     mapFolder = "INBOX";
+                    m_currentFolder = FindFolder(mapFolder);
                 }
                 if (flags != string.Empty) {
                     flags = "(" + flags + ") ";
@@ -217,8 +218,12 @@ namespace MailMigrator.Providers.TCP {
                 if (line == "") {
                     break;
                 }
+                // The value folded onto the line after the header
+                if (s == "" && (line[0] == ' ' || line[0] == '\t')) {
+                    s = line.Trim();
+                }
                 if (line.ToLower().StartsWith(m_prefix)) {
-                    s = line.Substring(m_prefix.Length + 1).Trim();
+                    s = line.Substring(m_prefix.Length).Trim();
                 }
             }
 
@@ -422,6 +427,10 @@ namespace MailMigrator.Providers.TCP {
                     return;
                 }
                 else {
+                    // A tagged answer in place of the continuation refuses the command.
+                    if (echo.StartsWith(CurrentCommand())) {
+                        CheckAnswer(echo, true, "Append message.");
+                    }
                     if (m_lastGoAhead == null || m_lastGoAhead != echo) {
                         m_lastGoAhead = echo;
                         Logger.Debug("Go ahead answer: {0}", echo);

@@ -16,6 +16,8 @@ namespace MailMigrator.Providers.TCP
 		private const string A_220 = "220";
 		private const string A_354 = "354";
 		private const string A_250 = "250";
+		private const string A_252 = "252";
+		private const string A_502 = "502";
 		private const string A_551 = "551";
 
 		public SMTPProvider() : base("localhost", 25)
@@ -48,10 +50,12 @@ namespace MailMigrator.Providers.TCP
 			Logger.Debug("Try get From");
 			string from = msg.From;
 			int fromPos = from.IndexOf('<');
-			int posTo = from.IndexOf('>');
+			int posTo = from.IndexOf('>', fromPos + 1);
+			// A plain address, with neither bracket, is kept as it is; words without brackets are
+			// no address.
 			if ((fromPos >= 0 && posTo < 0) || 
 				(posTo > 0 && fromPos < 0) ||
-				(fromPos >= posTo))
+				(fromPos < 0 && from.IndexOfAny(new char[] { ' ', '\t' }) >= 0))
 			{
 				from = String.Empty;
 			}
@@ -240,6 +244,7 @@ namespace MailMigrator.Providers.TCP
 			EmptyReciveBuffer();
 			Logger.Debug("Hello Ok");
 
+			// A server that cannot verify (252) or does not take VRFY (502) leaves the check to RCPT.
 			cmd = String.Format("VRFY {0}", MailAccount.UserNameWithDomain);
 			Logger.Debug("Vrfy with domain '{0}'", cmd);
 
@@ -247,7 +252,7 @@ namespace MailMigrator.Providers.TCP
 
 			try
 			{
-				string[] ok_var = new string[]{ A_250, A_551 };
+				string[] ok_var = new string[]{ A_250, A_252, A_502, A_551 };
 				CheckAnswer(ok_var);
 			}
 			catch(Exception e)
@@ -263,7 +268,7 @@ namespace MailMigrator.Providers.TCP
 
 					try
 					{
-						string[] ok_var = new string[]{ A_250, A_551 };
+						string[] ok_var = new string[]{ A_250, A_252, A_502, A_551 };
 						CheckAnswer(ok_var);
 					}
 					catch(Exception e2)

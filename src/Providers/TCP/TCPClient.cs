@@ -172,6 +172,9 @@ namespace MailMigrator.Providers.TCP {
                 m_tcpClient.SendTimeout = Timeout;
             }
             catch (Exception e) {
+                if (m_tcpClient != null) {
+                    m_tcpClient.Close();
+                }
                 m_tcpClient = null;
                 throw new MailMigratorConnectException(
                     string.Format(
@@ -301,9 +304,14 @@ namespace MailMigrator.Providers.TCP {
                 if (count == -1 || cnt <= 0) return readed;
             }
 
-            ReadSocket(count);
+            int rest = count == -1 ? count : cnt;
+            ReadSocket(rest);
+            if (Peek) {
+                // A peek left the buffer as it was, so it is read again from its start.
+                return ReadBytes(data, offset - readed, count, Peek);
+            }
 
-            int r = ReadBytes(data, offset, count, Peek);
+            int r = ReadBytes(data, offset, rest, Peek);
             if (r < 0) {
             	r = 0;
             }
