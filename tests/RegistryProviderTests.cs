@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Data.Odbc;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -51,6 +52,21 @@ namespace MailMigrator.Tests
                 { "Hello", "|\\Seen" }, { "Replied", "|\\Seen \\Answered" }, { "Work item", "Work|" } }, Tool.Messages(result.Output));
             // Without --provider and panel value, probing takes IMail, the first installed provider.
             Assert.Equal(result.Output, Tool.Run("backup --domain=example.com --mailname=alice --password=x", null, environment).Output);
+
+            // Flags 32: the user's folder comes from the ODBC table, else from TopDir.
+            Tool.Registry(dir, @"SOFTWARE\Ipswitch\IMail\Domains\example.net", "TopDir", dir, "Flags", "32", "AuthDatabaseDLL", "x*MailDsn");
+            File.WriteAllText(Path.Combine(dir, "odbc.ini"), "[MailDsn]\nDriver=SQLite3\nDatabase=" + Path.Combine(dir, "users.db") + "\n");
+            using (var connection = new OdbcConnection("Driver=SQLite3;Database=" + Path.Combine(dir, "users.db")))
+            {
+                connection.Open();
+                new OdbcCommand("CREATE TABLE example_net (userid TEXT, password TEXT, mailaddr TEXT, USERDIR TEXT); " +
+                    "INSERT INTO example_net VALUES ('bob', 'x', 'bob@example.net', '" + Path.Combine(dir, "users", "alice", "Work") + "'), " +
+                    "('alice', 'x', 'alice@example.net', NULL)", connection).ExecuteNonQuery();
+            }
+            environment["ODBCINI"] = Path.Combine(dir, "odbc.ini");
+            result = Tool.Run("backup --provider=imail --domain=example.net --mailname=alice --password=x", null, environment);
+            Assert.True(0 == result.ExitCode, result.Error);
+            Assert.Equal(3, Tool.Messages(result.Output).Count);
         }
     }
 
@@ -141,6 +157,8 @@ namespace MailMigrator.Tests
             byte[] body = Encoding.ASCII.GetBytes("Subject: kept\r\n\r\nbody\r\n");
             ProviderFactory.Provider_MailEnable.DoRestoreMessage(bob, new MailMessage("id-1", "Work<?FolderDelimiter?>Projects", IMAPFlags.Seen, body));
             ProviderFactory.Provider_MailEnable.DoRestoreMessage(bob, new MailMessage("", "INBOX", IMAPFlags.None, body));
+            ProviderFactory.Provider_MailEnable.DoRestoreMessage(bob, new MailMessage("id/3", "Work", IMAPFlags.None, body));
+            Assert.Equal(body, File.ReadAllBytes(Path.Combine(m_store.Root, "example.com", "MAILROOT", "bob", "Work", "ida3.mai")));
             Assert.Equal(body, File.ReadAllBytes(Path.Combine(m_store.Root, "example.com", "MAILROOT", "bob", "Work", "Projects", "id-1.mai")));
             Assert.Equal(body, File.ReadAllBytes(Path.Combine(inbox, "import2.mai")));
             Assert.Throws<Exception>(() => ProviderFactory.Provider_MailEnable.DoRestoreMessage(

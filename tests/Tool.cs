@@ -104,8 +104,8 @@ namespace MailMigrator.Tests
         }
 
         /// <summary>
-        /// Writes string values of an HKLM key as Mono's file-backed registry keeps them under the
-        /// folder that MONO_REGISTRY_PATH names.
+        /// Writes values of an HKLM key, a whole number as an int and the rest as strings, as Mono's
+        /// file-backed registry keeps them under the folder that MONO_REGISTRY_PATH names.
         /// </summary>
         public static void Registry(string root, string key, params string[] nameValue)
         {
@@ -114,7 +114,9 @@ namespace MailMigrator.Tests
             var xml = new StringBuilder("<values>\n");
             for (int i = 0; i < nameValue.Length; i += 2)
             {
-                xml.AppendFormat("<value name=\"{0}\" type=\"string\">{1}</value>\n", nameValue[i], SecurityElement.Escape(nameValue[i + 1]));
+                int number;
+                xml.AppendFormat("<value name=\"{0}\" type=\"{2}\">{1}</value>\n", nameValue[i], SecurityElement.Escape(nameValue[i + 1]),
+                    int.TryParse(nameValue[i + 1], out number) ? "int" : "string");
             }
             File.WriteAllText(Path.Combine(dir, "values.xml"), xml + "</values>\n");
         }

@@ -156,16 +156,16 @@ namespace MailMigrator.Providers.IMail {
 				cn.Open();
 				try {
 					// The table name is placed into the SQL text, while the user id is sent as a
-					// parameter.
-					OdbcCommand command = new OdbcCommand("SELECT userid, password, mailaddr, USERDIR  FROM " + TableName + " where userid = @userId", cn);
+					// parameter, which ODBC marks with '?'.
+					OdbcCommand command = new OdbcCommand("SELECT userid, password, mailaddr, USERDIR  FROM " + TableName + " where userid = ?", cn);
 					command.Parameters.Add("userId", OdbcType.VarChar, 255).Value = MailAccount.UserName;
 					OdbcDataReader reader = command.ExecuteReader();
 					if (reader.Read()) {
 						UserInfo res = new UserInfo();
 						res.UserName = reader.GetString(0);
 						res.Password = reader.GetString(1);
-						res.DomainDir = reader.GetString(3);
-						// An empty USERDIR column falls back to the registry TopDir path.
+						res.DomainDir = reader.IsDBNull(3) ? null : reader.GetString(3);
+						// An empty or null USERDIR column falls back to the registry TopDir path.
 						if (res.DomainDir == null || res.DomainDir == string.Empty) {
 							res.DomainDir = GetDefaultUserDir(MailAccount);
 						}

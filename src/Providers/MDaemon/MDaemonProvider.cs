@@ -90,6 +90,7 @@ namespace MailMigrator.Providers.MDaemon {
 					LoadMessages(mailAccount, null, dumpWriter, dir, ref MsgCount, ref ErrCount, excludeMessageIds);
 				} catch (Exception X) {
 					Logger.Exception(X);
+					ErrCount++;
 				}
 				MailMigratorLogger.LogMessageCount(MsgCount, mailAccount);
 				if (ErrCount > 0) {
@@ -108,8 +109,8 @@ namespace MailMigrator.Providers.MDaemon {
 					using (System.IO.FileStream mrkFile = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read)) {
 						// Each record is 22 name bytes plus four 4-byte fields, 38 bytes in total.
 						byte[] rec = new byte[m_maxFilename.Length + 4/*log*/+4/*uidvalidity*/+4/*flags*/+4/*realUid*/];
-						// A file no longer than one record yields no flags.
-						if (mrkFile.Length > rec.Length) {
+						// A file shorter than one record yields no flags.
+						if (mrkFile.Length >= rec.Length) {
 							long numRecs = mrkFile.Length / rec.Length;
 							// Skips any leading bytes that do not make up a whole record, so
 							// records are aligned to the end of the file.

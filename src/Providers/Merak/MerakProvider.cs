@@ -338,6 +338,7 @@ namespace MailMigrator.Providers.Merak
 				if ((bool)accountClass.InvokeMember("Open", BindingFlags.InvokeMethod, null, self, new object[] { MailAccount.UserName }) == false)
 				{
 					found = false;
+					self = null;
 					object objApi = System.Activator.CreateInstance(apiClass);
 					int nDomainCount = (int)apiClass.InvokeMember("GetDomainCount", BindingFlags.InvokeMethod, null, objApi, null);
 					for (int i = 0; i < nDomainCount && !found; i++)
@@ -685,8 +686,9 @@ namespace MailMigrator.Providers.Merak
 							{
 								// Count - 1 drops the last byte before the LF, which is meant to
 								// be a CR. For a line of "0000ab12\r" this gives "0000ab12", and
-								// the loop below strips leading zeros to "ab12".
-								string its = new string(Encoding.ASCII.GetChars((byte[])bytes.ToArray(typeof(byte)), 0, bytes.Count - 1));
+								// the loop below strips leading zeros to "ab12". An empty line
+								// gives an empty string.
+								string its = new string(Encoding.ASCII.GetChars((byte[])bytes.ToArray(typeof(byte)), 0, Math.Max(bytes.Count - 1, 0)));
 								for (; its.StartsWith("0"); its = its.Substring(1, its.Length - 1)) ;
 								// The first line is skipped only when it holds the message's own
 								// id (a non-empty suffix of msgId). Any other first line is kept

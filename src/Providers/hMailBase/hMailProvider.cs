@@ -497,19 +497,20 @@ namespace MailMigrator.Providers.hMailBase
                                 imapFolders.Add(fid, name);
                                 childParents.Add(fid, reader.GetInt32(folderParentIdOrd));
                             }
-                            // Builds full paths by prefixing ancestor names with backslashes.
-                            // Because ancestors may already be expanded, enumeration order affects
-                            // the result, and a parent that is already a full path is prepended
-                            // whole. The loop stops at a self-parent or an unknown parent id.
+                            // Builds full paths by prefixing ancestor names with backslashes,
+                            // taken from the names as loaded, so a parent already expanded is not
+                            // prepended whole. The loop stops at a self-parent or an unknown
+                            // parent id.
+                            Hashtable names = (Hashtable)imapFolders.Clone();
                             foreach (int childId in childParents.Keys)
                             {
                                 int parentId = (int)childParents[childId];
                                 while (parentId != childId && imapFolders.ContainsKey(parentId))
                                 {
                                     if (imapFolders[childId].ToString() == string.Empty)
-                                        imapFolders[childId] = imapFolders[parentId].ToString();
+                                        imapFolders[childId] = names[parentId].ToString();
                                     else
-                                        imapFolders[childId] = imapFolders[parentId].ToString() + '\\' + imapFolders[childId].ToString();
+                                        imapFolders[childId] = names[parentId].ToString() + '\\' + imapFolders[childId].ToString();
 
                                     if (!childParents.ContainsKey(parentId))
                                         break;
@@ -567,6 +568,7 @@ namespace MailMigrator.Providers.hMailBase
                             imapFlags.Add(reader.GetInt32(idOrd), new ImapStruct(aifid, flags));
                         }
                     }
+                    cmd.Dispose();
                 }
             }
             catch (Exception ex)
