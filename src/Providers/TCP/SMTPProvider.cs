@@ -19,6 +19,8 @@ namespace MailMigrator.Providers.TCP
 		private const string A_252 = "252";
 		private const string A_502 = "502";
 		private const string A_551 = "551";
+		// The answers to VRFY that let the restore go on.
+		private static readonly string[] A_VRFY_OK = { A_250, A_252, A_502, A_551 };
 
 		public SMTPProvider() : base("localhost", 25)
 		{
@@ -252,8 +254,7 @@ namespace MailMigrator.Providers.TCP
 
 			try
 			{
-				string[] ok_var = new string[]{ A_250, A_252, A_502, A_551 };
-				CheckAnswer(ok_var);
+				CheckAnswer(A_VRFY_OK);
 			}
 			catch(Exception e)
 			{
@@ -268,8 +269,7 @@ namespace MailMigrator.Providers.TCP
 
 					try
 					{
-						string[] ok_var = new string[]{ A_250, A_252, A_502, A_551 };
-						CheckAnswer(ok_var);
+						CheckAnswer(A_VRFY_OK);
 					}
 					catch(Exception e2)
 					{
