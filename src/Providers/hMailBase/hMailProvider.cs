@@ -166,11 +166,11 @@ namespace MailMigrator.Providers.hMailBase
 
         protected virtual void DoCheckDb()
         {
-            object obj2 = this.mailApp.GetType().InvokeMember("Database", BindingFlags.GetProperty, null, this.mailApp, null);
-            int num = (int)obj2.GetType().InvokeMember("CurrentVersion", BindingFlags.GetProperty, null, obj2, null);
+            object database = this.mailApp.GetType().InvokeMember("Database", BindingFlags.GetProperty, null, this.mailApp, null);
+            int version = (int)database.GetType().InvokeMember("CurrentVersion", BindingFlags.GetProperty, null, database, null);
             // A CurrentVersion of zero is treated as "no usable database" even when the call
             // itself succeeded.
-            if (num == 0)
+            if (version == 0)
             {
                 throw new InvalidOperationException("Unknown db version");
             }
@@ -202,22 +202,22 @@ namespace MailMigrator.Providers.hMailBase
             // CheckDb throws MailMigratorConnectException, so an unreachable database stops the
             // search instead of returning null.
             CheckDb();
-            object Object = this.mailApp.GetType().InvokeMember("Domains", BindingFlags.GetProperty, null, this.mailApp, null);
+            object domains = this.mailApp.GetType().InvokeMember("Domains", BindingFlags.GetProperty, null, this.mailApp, null);
 
-            this.RefreshObject(Object);
-            int count = this.GetCount(Object);
+            this.RefreshObject(domains);
+            int count = this.GetCount(domains);
             for (int i = 0; i < count; i++)
             {
-                object obj2 = this.GetItem(Object, i);
-                object obj3 = obj2.GetType().InvokeMember("Accounts", BindingFlags.GetProperty, null, obj2, null);
-                this.RefreshObject(obj3);
+                object domain = this.GetItem(domains, i);
+                object accounts = domain.GetType().InvokeMember("Accounts", BindingFlags.GetProperty, null, domain, null);
+                this.RefreshObject(accounts);
 
                 try
                 {
-                    object obj4 = obj3.GetType().InvokeMember("ItemByAddress", BindingFlags.GetProperty, null, obj3, new object[] { MailAccount.UserNameWithDomain });
-                    if (obj4 != null)
+                    object account = accounts.GetType().InvokeMember("ItemByAddress", BindingFlags.GetProperty, null, accounts, new object[] { MailAccount.UserNameWithDomain });
+                    if (account != null)
                     {
-                        return obj4;
+                        return account;
                     }
                 }
                 catch (Exception ex)
@@ -237,16 +237,16 @@ namespace MailMigrator.Providers.hMailBase
 
                 try
                 {
-                    int num2 = this.GetCount(obj3);
-                    for (int j = 0; j < num2; j++)
+                    int accountCount = this.GetCount(accounts);
+                    for (int j = 0; j < accountCount; j++)
                     {
-                        object obj5 = obj3.GetType().InvokeMember("Item", BindingFlags.GetProperty, null, obj3, new object[] { j });
-                        if (obj5 != null)
+                        object account = accounts.GetType().InvokeMember("Item", BindingFlags.GetProperty, null, accounts, new object[] { j });
+                        if (account != null)
                         {
-                            string str = obj5.GetType().InvokeMember("Address", BindingFlags.GetProperty, null, obj5, null) as string;
-                            if ((str != null) && ((str.Trim().ToLower() == MailAccount.UserNameWithDomain.ToLower())))
+                            string address = account.GetType().InvokeMember("Address", BindingFlags.GetProperty, null, account, null) as string;
+                            if ((address != null) && ((address.Trim().ToLower() == MailAccount.UserNameWithDomain.ToLower())))
                             {
-                                return obj5;
+                                return account;
                             }
                         }
                     }
