@@ -28,7 +28,7 @@ namespace MailMigrator.Providers.TCP {
         #region Constants
         private const string A_OK = "* OK";
         private const string A_PREAUTH = "* PREAUTH";
-        private const string A_OK1 = "OK";
+        private const string A_COMMAND_OK = "OK";
         #endregion
 
         #region Fields
@@ -210,7 +210,7 @@ namespace MailMigrator.Providers.TCP {
         protected override string RetrieveMessageId(int MessageNumber, MailAccount MailAccount) {
             SendCommand(string.Format("FETCH {0} (BODY.PEEK[])", MessageNumber + 1));
             //read body
-            string m_prefix = "message-id:";
+            string prefix = "message-id:";
             string s = null;
             
             string[] lines = ReadAnswers("Fetch message failed");
@@ -222,8 +222,8 @@ namespace MailMigrator.Providers.TCP {
                 if (s == "" && (line[0] == ' ' || line[0] == '\t')) {
                     s = line.Trim();
                 }
-                if (line.ToLower().StartsWith(m_prefix)) {
-                    s = line.Substring(m_prefix.Length).Trim();
+                if (line.ToLower().StartsWith(prefix)) {
+                    s = line.Substring(prefix.Length).Trim();
                 }
             }
 
@@ -232,14 +232,12 @@ namespace MailMigrator.Providers.TCP {
 
         protected override void DoReadMessage(int MessageNumber, MailAccount MailAccount, DumpWriter dumpWriter, MessageIDList excludeMessageIds) {
             SendCommand(string.Format("FETCH {0} (UID FLAGS BODY.PEEK[])", MessageNumber + 1));
-            string currentCommand = CurrentCommand();
-            string aOk = currentCommand + ' ' + A_OK1;
             int row = 0;
             bool isBody = false;
             
-            MemoryStream m_bodyContent = new MemoryStream();
-            int m_bodyLength = -1;
-            int m_readChars = 0;
+            MemoryStream bodyContent = new MemoryStream();
+            int bodyLength = -1;
+            int readChars = 0;
             IMAPFlags messageFlags = IMAPFlags.None;
             while (true) {
                 row++;
@@ -273,15 +271,15 @@ namespace MailMigrator.Providers.TCP {
                         }
                         if (n > 0) {
                             string len = string.Empty;
-                            bool fl = false;
+                            bool digitFound = false;
                             for (; n < s.Length; n++) {
                                 if (Char.IsNumber(s, n)) {
-                                    fl = true;
+                                    digitFound = true;
                                     len = len + s[n];
                                 }
-                                else if (fl) {
-                                    m_bodyLength = int.Parse(len);
-                                    Logger.Debug("Message Len={0}", m_bodyLength.ToString());
+                                else if (digitFound) {
+                                    bodyLength = int.Parse(len);
+                                    Logger.Debug("Message Len={0}", bodyLength.ToString());
                                     break;
                                 }
                             }
@@ -294,17 +292,17 @@ namespace MailMigrator.Providers.TCP {
                 }
                 else {
                     if (isBody) {
-                        if (m_bodyLength < 0 || m_readChars >= m_bodyLength) {
+                        if (bodyLength < 0 || readChars >= bodyLength) {
                             if (IsAnswer(lineBufferBytes)) {
                                 Logger.Debug("End row found. Check for Ok");
                                 CheckAnswer(lineBufferBytes, true, "Fetch message failed");
                                 Logger.Debug("Ok answered");
 
                                 //Store message
-                                m_bodyContent.SetLength(m_bodyContent.Length - 3); //3=strlen(")\r\n") Right trim message
-                                m_bodyContent.Position = 0;
-                                byte[] m_msgContent = m_bodyContent.ToArray();
-                                string messageId = MailMessageUtils.GetNormalizedMessageID(m_msgContent);
+                                bodyContent.SetLength(bodyContent.Length - 3); //3=strlen(")\r\n") Right trim message
+                                bodyContent.Position = 0;
+                                byte[] msgContent = bodyContent.ToArray();
+                                string messageId = MailMessageUtils.GetNormalizedMessageID(msgContent);
                                 if (excludeMessageIds.ContainsId(messageId)) {
                                     // If id was not proccessed ever and it id exists
                                     // when skip store this messaage
@@ -315,7 +313,7 @@ namespace MailMigrator.Providers.TCP {
                                 		messageId,
                                 		GetCurrentFolderName(false),
                                 		messageFlags,
-                                		m_msgContent);
+                                		msgContent);
                                 Logger.Debug("Dump message Ok");
                                 return;
                             }
@@ -326,8 +324,8 @@ namespace MailMigrator.Providers.TCP {
                         isBody = true;
                     }
                     
-                    m_bodyContent.Write(lineBufferBytes, 0, lineBufferBytes.Length);
-                    m_readChars += lineBufferBytes.Length;
+                    bodyContent.Write(lineBufferBytes, 0, lineBufferBytes.Length);
+                    readChars += lineBufferBytes.Length;
                 }
             }
         }
@@ -345,10 +343,8 @@ namespace MailMigrator.Providers.TCP {
             m_folderDelimiter = string.Empty;
             for (int i = 0; i < answers.Length; i++) {
                 if (answers[i].StartsWith("* LIST")) {
-                    bool 
-                    	quoted = false;
-                    string 
-                    	answer = answers[i].Trim();
+                    bool quoted = false;
+                    string answer = answers[i].Trim();
                     int n = answer.Length - 1;
                     for (; n >= 0; n--) {
                         if (answer[n] == '"') {
@@ -381,12 +377,7 @@ namespace MailMigrator.Providers.TCP {
                             m_folderDelimiter = s;
                         }
                     }
-                    if (answer.
-                    		IndexOf(
-                    			"\\Noselect",
-                    			0,
-                    			n,
-                    			StringComparison.OrdinalIgnoreCase) < 0)
+                    if (answer.IndexOf("\\Noselect", 0, n, StringComparison.OrdinalIgnoreCase) < 0)
                     {
                         folderName = MailMessageFolderUtils.Pack(folderName, m_folderDelimiter);
                         folders.Add(StringUtils.UnQuoteString(folderName));
@@ -444,7 +435,6 @@ namespace MailMigrator.Providers.TCP {
         private string[] ReadAnswers(string InfoMsg) {
             List<string> answers = new List<string>();
             string currentCommand = CurrentCommand();
-            string aOk = currentCommand + ' ' + A_OK1;
             string answer;
             do {
                 answer = ReadLine();
@@ -459,7 +449,7 @@ namespace MailMigrator.Providers.TCP {
         }
         private bool CheckAnswer(string ServerAnswer, bool RaiseError, string InfoMsg) {
             string s = ServerAnswer.Replace(" ", string.Empty);
-            string checkPrefix = CurrentCommand() + A_OK1;
+            string checkPrefix = CurrentCommand() + A_COMMAND_OK;
             bool result = s.StartsWith(checkPrefix);
             if (!result) {
                 if (RaiseError) {
@@ -495,8 +485,7 @@ namespace MailMigrator.Providers.TCP {
                 }
                 return folder;
             }
-            return
-            	"INBOX";
+            return "INBOX";
         }
         private int FindFolder(string folderName) {
             if (folderName == null) {
@@ -517,7 +506,7 @@ namespace MailMigrator.Providers.TCP {
         #region InternetProvider Members
         private void TryLogin(MailAccount MailAccount) {
             if (m_lastMailAccount == null ||
-                (object)m_lastMailAccount != (object)MailAccount ||
+                m_lastMailAccount != MailAccount ||
                 !Connected) {
                 this.Login(MailAccount);
                 m_lastMailAccount = MailAccount;
@@ -542,10 +531,10 @@ namespace MailMigrator.Providers.TCP {
             if (i >= 0) {
                 return i;
             }
-            if (imapFolder.IndexOf("<?FolderDelimiter?>") >= 0) {
+            if (imapFolder.IndexOf(MailMessageFolderUtils.DumpFolderDelimiter) >= 0) {
                 //first create parent
                 this.FindOrCreateMapFolder(
-                		imapFolder.Substring(0, imapFolder.LastIndexOf("<?FolderDelimiter?>")),
+                		imapFolder.Substring(0, imapFolder.LastIndexOf(MailMessageFolderUtils.DumpFolderDelimiter)),
                 		out wasCreated);
             }
             wasCreated = true;

@@ -15,7 +15,7 @@ namespace MailMigrator.Providers.TCP
 	{
 		private const string A_OK = "+OK";
 
-		public POP3Provider() : base("localhost", 110)
+		public POP3Provider() : base(TCPClient.LOCAL_HOST, TCPClient.STDPORT_POP3)
 		{
 		}
 

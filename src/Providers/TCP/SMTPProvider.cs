@@ -22,7 +22,7 @@ namespace MailMigrator.Providers.TCP
 		// The answers to VRFY that let the restore go on.
 		private static readonly string[] A_VRFY_OK = { A_250, A_252, A_502, A_551 };
 
-		public SMTPProvider() : base("localhost", 25)
+		public SMTPProvider() : base(TCPClient.LOCAL_HOST, TCPClient.STDPORT_SMTP)
 		{
 		}
 
