@@ -178,8 +178,8 @@ namespace MailMigrator.Providers.IMail {
 			return null;
 		}
 
-		private int ReadFlagValue(RegistryKey IMail) {
-			object res = IMail.GetValue("Flags");
+		private int ReadFlagValue(RegistryKey DomainKey) {
+			object res = DomainKey.GetValue("Flags");
 			int FlagValue = 0;
 			if (res != null) {
 				FlagValue = (int)res;
@@ -192,13 +192,13 @@ namespace MailMigrator.Providers.IMail {
 		#region IBackupProvider Members
 
 		public void DoBackupMessages(MailAccount mailAccount, DumpWriter dumpWriter, MessageIDList excludeMessageIds) {
-			using (RegistryKey IMail = Registry.LocalMachine.OpenSubKey(GetDomainRegPath(mailAccount.DomainName))) {
-				if (IMail != null) {
-					int ClusterVersion = ReadFlagValue(IMail);
+			using (RegistryKey DomainKey = Registry.LocalMachine.OpenSubKey(GetDomainRegPath(mailAccount.DomainName))) {
+				if (DomainKey != null) {
+					int DomainFlags = ReadFlagValue(DomainKey);
 					string UserDir = string.Empty;
 					// The value 32 selects the database lookup for the user directory; every other
 					// value uses the registry TopDir path.
-					if (ClusterVersion == 32) {
+					if (DomainFlags == 32) {
 						UserInfo user = ReadUserFromOdbc(mailAccount);
 						if (user != null) UserDir = user.DomainDir;
 					} else {
@@ -237,10 +237,9 @@ namespace MailMigrator.Providers.IMail {
 				try {
 					string IndexFileName = Path.ChangeExtension(MbxFileName, ".uid");
 
-					long NextMsgPos;
 					int MsgPos = 0;
 					uint MsgUid;
-					int MsgId;
+					int MsgOffset;
 					int MsgFlags;
 					int MsgSize;
 
@@ -272,25 +271,25 @@ namespace MailMigrator.Providers.IMail {
 								byte[] MessageHeader = new byte[PacketSize];
 
 								int ReadLen = IndexFile.Read(MessageHeader, 0, MessageHeader.Length);
-								while (ReadLen == (int)MessageHeader.Length) {
+								while (ReadLen == MessageHeader.Length) {
 									try {
 										// Bytes 4..7 of a record hold the message offset in the
-										// .mbx file; the variable named MsgId holds that offset.
-										MsgId = BitConverter.ToInt32(MessageHeader, 4);
+										// .mbx file.
+										MsgOffset = BitConverter.ToInt32(MessageHeader, 4);
 										MsgPos = BitConverter.ToInt32(MessageHeader, 0);
 										MsgUid = BitConverter.ToUInt32(MessageHeader, 8);
 
-										MsgSize = MsgId;
+										MsgSize = MsgOffset;
 										MsgFlags = BitConverter.ToInt32(MessageHeader, 20);
 
 										// A message's size is the next record's offset minus its
 										// own. The last message runs to the end of the .mbx file,
 										// so records must be read in order.
 										ReadLen = IndexFile.Read(MessageHeader, 0, MessageHeader.Length);
-										if (ReadLen == (int)MessageHeader.Length) {
-											MsgSize = BitConverter.ToInt32(MessageHeader, 4) - MsgId;
+										if (ReadLen == MessageHeader.Length) {
+											MsgSize = BitConverter.ToInt32(MessageHeader, 4) - MsgOffset;
 										} else {
-											MsgSize = (int)MailboxFile.Length - MsgId;
+											MsgSize = (int)MailboxFile.Length - MsgOffset;
 										}
 
 										// A size of zero or less, for example from a repeated
@@ -300,7 +299,7 @@ namespace MailMigrator.Providers.IMail {
 
 											MsgCount++;
 
-											MailboxFile.Position = MsgId;
+											MailboxFile.Position = MsgOffset;
 											byte[] Buffer = new byte[MsgSize];
 											int ReadSize = MailboxFile.Read(Buffer, 0, Buffer.Length);
 
@@ -317,7 +316,7 @@ namespace MailMigrator.Providers.IMail {
 											}
 
 										} else {
-											Logger.Debug("Invalid message len. Index={0}, Uid={1}, offset={2}, size={3}", MsgPos, MsgUid, MsgId, MsgSize);
+											Logger.Debug("Invalid message len. Index={0}, Uid={1}, offset={2}, size={3}", MsgPos, MsgUid, MsgOffset, MsgSize);
 										}
 									} catch (Exception E) {
 										ErrCount++;

@@ -116,7 +116,7 @@ namespace MailMigrator.Providers.MDaemon {
 							// records are aligned to the end of the file.
 							mrkFile.Position = mrkFile.Length - numRecs * rec.Length;
 
-							while (mrkFile.Read(rec, 0, rec.Length) == (int)rec.Length) {
+							while (mrkFile.Read(rec, 0, rec.Length) == rec.Length) {
 								string fileName = string.Empty;
 								// The name ends at the first zero byte or at 22 characters.
 								for (int i = 0; i < m_maxFilename.Length && rec[i] != 0; i++) {
