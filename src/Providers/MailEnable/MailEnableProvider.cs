@@ -43,9 +43,9 @@ namespace MailMigrator.Providers.MailEnable
         /// Read from the registry once and cached for the life of the process, shared by all
         /// instances.
         /// </summary>
-        private static string s_mainEnableMailRootPath;
+        private static string s_mailEnableMailRootPath;
         
-        private static string s_mainEnableDataPath;
+        private static string s_mailEnableDataPath;
 
         private Type mailboxClass;
 
@@ -129,7 +129,7 @@ namespace MailMigrator.Providers.MailEnable
         {
             get
             {
-                if (s_mainEnableMailRootPath == null)
+                if (s_mailEnableMailRootPath == null)
                 {
                     using (RegistryKey rk=Registry.LocalMachine.OpenSubKey(MAIL_ENABLE_MAIL_ROOT))
                     {
@@ -141,16 +141,16 @@ namespace MailMigrator.Providers.MailEnable
                                 {
                                     throw new Exception("Can not get Mail root path");
                                 }
-                                s_mainEnableMailRootPath = (string)rk2.GetValue("Mail Root");
+                                s_mailEnableMailRootPath = (string)rk2.GetValue("Mail Root");
                             }
                         }
                         else
                         {
-                            s_mainEnableMailRootPath = (string)rk.GetValue("Mail Root Directory");
+                            s_mailEnableMailRootPath = (string)rk.GetValue("Mail Root Directory");
                         }
                     }
                 }
-                return s_mainEnableMailRootPath;
+                return s_mailEnableMailRootPath;
             }
         }
 
@@ -158,14 +158,14 @@ namespace MailMigrator.Providers.MailEnable
         {
             get
             {
-                if (s_mainEnableDataPath == null)
+                if (s_mailEnableDataPath == null)
                 {
                     using (RegistryKey rk=Registry.LocalMachine.OpenSubKey(MAIL_ENABLE_PATH))
                     {
-                        s_mainEnableDataPath = (rk == null) ? null : (string)rk.GetValue("Data Directory");
+                        s_mailEnableDataPath = (rk == null) ? null : (string)rk.GetValue("Data Directory");
                     }
                 }
-                return s_mainEnableDataPath;
+                return s_mailEnableDataPath;
             }
         }
     

@@ -149,7 +149,7 @@ namespace MailMigrator.Providers.Merak
 			}
 			if (IsIMap)
 			{
-				IMAPProvider pr = ProviderFactory.Provider_IMAP as IMAPProvider;
+				IMAPProvider pr = ProviderFactory.Provider_IMAP;
 				if (pr != null)
 				{
 					// Selecting a freshly restored folder can take several attempts while the
@@ -372,8 +372,8 @@ namespace MailMigrator.Providers.Merak
 				path = (string)accountClass.InvokeMember("GetProperty", BindingFlags.InvokeMethod, null, AccountObj, new object[] { "U_MailBoxPath" });
 				// Account types 1 and 2 are treated as IMAP-style storage. Any other type, or no
 				// account object at all, means plain storage.
-				int Type = (int)accountClass.InvokeMember("GetProperty", BindingFlags.InvokeMethod, null, AccountObj, new object[] { "U_AccountType" });
-				IsIMap = ((Type == 2) || (Type == 1));
+				int AccountType = (int)accountClass.InvokeMember("GetProperty", BindingFlags.InvokeMethod, null, AccountObj, new object[] { "U_AccountType" });
+				IsIMap = ((AccountType == 2) || (AccountType == 1));
 			}
 			// A relative mailbox path is resolved against the server mail directory. An empty
 			// path, including the case where the account is not found, ends in the exception
@@ -645,8 +645,8 @@ namespace MailMigrator.Providers.Merak
 						{
 							continue;
 						}
-						string msgId1 = MailMessageUtils.GetNormalizedMessageIDFromFile(s);
-						if (excludeMessageIds.ContainsId(msgId1))
+						string normalizedMsgId = MailMessageUtils.GetNormalizedMessageIDFromFile(s);
+						if (excludeMessageIds.ContainsId(normalizedMsgId))
 						{
 							continue;
 						}
@@ -688,12 +688,12 @@ namespace MailMigrator.Providers.Merak
 								// be a CR. For a line of "0000ab12\r" this gives "0000ab12", and
 								// the loop below strips leading zeros to "ab12". An empty line
 								// gives an empty string.
-								string its = new string(Encoding.ASCII.GetChars((byte[])bytes.ToArray(typeof(byte)), 0, Math.Max(bytes.Count - 1, 0)));
-								for (; its.StartsWith("0"); its = its.Substring(1, its.Length - 1)) ;
+								string firstLineId = new string(Encoding.ASCII.GetChars((byte[])bytes.ToArray(typeof(byte)), 0, Math.Max(bytes.Count - 1, 0)));
+								for (; firstLineId.StartsWith("0"); firstLineId = firstLineId.Substring(1, firstLineId.Length - 1)) ;
 								// The first line is skipped only when it holds the message's own
 								// id (a non-empty suffix of msgId). Any other first line is kept
 								// as part of the message by rewinding to offset 0.
-								if (its == string.Empty || !msgId.EndsWith(its.ToLower()))
+								if (firstLineId == string.Empty || !msgId.EndsWith(firstLineId.ToLower()))
 									file.Position = 0;
 							}
 							dumpWriter.DumpFromFile(msgId, boxname, flags, s);
@@ -719,7 +719,7 @@ namespace MailMigrator.Providers.Merak
 			}
 		}
 
-		private string GetString(string s, int len)
+		private string PadWithZeros(string s, int len)
 		{
 			for (; s.Length < len; s = '0' + s) { }
 			return s;
@@ -735,9 +735,9 @@ namespace MailMigrator.Providers.Merak
 		{
 			string fileName = DateTime.Today.ToString("yyyyMMdd");
 			if (isImap)
-				fileName = fileName + GetString(m_messageCount.ToString("X"), 5) + "-00000000.imap";
+				fileName = fileName + PadWithZeros(m_messageCount.ToString("X"), 5) + "-00000000.imap";
 			else
-				fileName = fileName + GetString(m_messageCount.ToString(), 8) + ".tmp";
+				fileName = fileName + PadWithZeros(m_messageCount.ToString(), 8) + ".tmp";
 			return fileName;
 		}
 
